@@ -7,6 +7,7 @@ using WStandardLibrary.Network.Socket.UDP;
 using System.Net;
 using System.Net.Sockets;
 using SharpPcap;
+using PcapDevice = SharpPcap.LibPcap.LibPcapLiveDevice;
 using System.Threading;
 using System.Windows.Threading;
 using System.Text;
@@ -412,7 +413,7 @@ namespace Client
 
         private void populateAdapterList()
         {
-            adapterList = SharpPcap.Pcap.GetAllDevices();
+            adapterList = new List<PcapDevice>(SharpPcap.LibPcap.LibPcapLiveDeviceList.Instance);
 
             foreach (PcapDevice d in adapterList)
             {
@@ -443,7 +444,7 @@ namespace Client
                 r.Append("Could not fully enumerate this adapters properties.\n");
             }
 
-            foreach (SharpPcap.Containers.PcapAddress p in selectedAdapter.Addresses)
+            foreach (SharpPcap.LibPcap.PcapAddress p in selectedAdapter.Addresses)
             {
                 r.AppendLine(p.ToString());
             }

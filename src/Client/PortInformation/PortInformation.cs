@@ -8,7 +8,7 @@ namespace Client
 {
     public class PortInformation
     {
-        public IPEndPoint IPEndpoint;
+        public IPEndPoint IPEndpoint { get; set; }
 
         public enum ProtocolType
         {
