@@ -31,7 +31,7 @@ namespace Server
 
         public Server(ushort port)
         {
-            listener = TcpListener.Create(port);
+            listener = new TcpListener(IPAddress.Any, port);
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
