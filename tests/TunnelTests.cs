@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Client;
-using NATUPNPLib;
 using PacketDotNet;
 using SharpPcap.LibPcap;
 using Xunit;
