@@ -81,22 +81,25 @@ namespace Client
 
         private void doRefresh() 
         {
-            ListeningPorts.Clear();
-            ProcessStartInfo start = new ProcessStartInfo("netstat", "-ano");
-            start.RedirectStandardOutput = true;
-            start.UseShellExecute = false;
-            start.CreateNoWindow = true;
-            Process p = Process.Start(start);
-            string line = p.StandardOutput.ReadLine();
-            while (line != null)
+            lock (FilteredListeningPorts)
             {
-                ParseLine(line);
-                line = p.StandardOutput.ReadLine();
+                ListeningPorts.Clear();
+                ProcessStartInfo start = new ProcessStartInfo("netstat", "-ano");
+                start.RedirectStandardOutput = true;
+                start.UseShellExecute = false;
+                start.CreateNoWindow = true;
+                Process p = Process.Start(start);
+                string line = p.StandardOutput.ReadLine();
+                while (line != null)
+                {
+                    ParseLine(line);
+                    line = p.StandardOutput.ReadLine();
+                }
+
+                ListeningPorts.Sort(comPID);
+
+                filter(FilterString);
             }
-
-            ListeningPorts.Sort(comPID);
-
-            filter(FilterString);
 
             upnp.GetPortMappings(new NATUPnP.PortMappingReceivedDelegate(portMappingReceived), new NATUPnP.PortMappingsDoneDelegate(portMappingsDone));
 
@@ -105,22 +108,25 @@ namespace Client
 
         private void portMappingReceived(IStaticPortMapping mapping)
         {
-            foreach (PortInformation portInfo in FilteredListeningPorts)
+            lock (FilteredListeningPorts)
             {
-                if ((portInfo.Port == mapping.ExternalPort)
-                    && (mapping.Enabled 
-                    && ((portInfo.Protocol == PortInformation.ProtocolType.TcpIp4 && mapping.Protocol == "TCP")
-                    || (portInfo.Protocol == PortInformation.ProtocolType.UdpIp4 && mapping.Protocol == "UDP"))))
+                foreach (PortInformation portInfo in FilteredListeningPorts)
                 {
-                    if (mapping.InternalClient == upnp.LocalIPAddress.ToString())
+                    if ((portInfo.Port == mapping.ExternalPort)
+                        && (mapping.Enabled 
+                        && ((portInfo.Protocol == PortInformation.ProtocolType.TcpIp4 && mapping.Protocol == "TCP")
+                        || (portInfo.Protocol == PortInformation.ProtocolType.UdpIp4 && mapping.Protocol == "UDP"))))
                     {
-                        portInfo.IsPortForwarded = "yes";
-                        break;
-                    }
-                    else
-                    {
-                        portInfo.IsPortForwarded = "Other PC";
-                        break;
+                        if (mapping.InternalClient == upnp.LocalIPAddress.ToString())
+                        {
+                            portInfo.IsPortForwarded = "yes";
+                            break;
+                        }
+                        else
+                        {
+                            portInfo.IsPortForwarded = "Other PC";
+                            break;
+                        }
                     }
                 }
             }
@@ -129,10 +135,13 @@ namespace Client
 
         private void portMappingsDone()
         {
-            foreach (PortInformation portInfo in FilteredListeningPorts)
+            lock (FilteredListeningPorts)
             {
-                if (portInfo.IsPortForwarded == "maybe")
-                    portInfo.IsPortForwarded = "no";
+                foreach (PortInformation portInfo in FilteredListeningPorts)
+                {
+                    if (portInfo.IsPortForwarded == "maybe")
+                        portInfo.IsPortForwarded = "no";
+                }
             }
             OnFilteredListeningPortsDone();
         }
@@ -178,7 +187,8 @@ namespace Client
                                 isPortForwarded = "N/A";
                             }
                         }
-                        else
+                        else if (protocol == PortInformation.ProtocolType.TcpIp4 ||
+                                 protocol == PortInformation.ProtocolType.UdpIp4)
                         {
                             isPortForwarded = "maybe";
                         }
