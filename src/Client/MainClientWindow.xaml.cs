@@ -206,8 +206,7 @@ namespace Client
         {
             if (Dispatcher.Thread == Thread.CurrentThread)
             {
-                string ip = newAddress.ToString();
-                textBoxCustomIPAddress.Text = ip;
+                textBoxCustomIPAddress.Text = newAddress.ToString();
             }
             else
             {
@@ -219,8 +218,7 @@ namespace Client
         {
             if (Dispatcher.Thread == Thread.CurrentThread)
             {
-                string ip = newAddress.ToString();
-                textBoxBroadcastAddress.Text = ip;
+                textBoxBroadcastAddress.Text = newAddress.ToString();
             }
             else
             {
@@ -476,9 +474,7 @@ namespace Client
         {
             Hide();
             // Save the current settings..
-            string currAdapterName = localUdpHandler.CurrentAdapter != null ? localUdpHandler.CurrentAdapter.Name : "";
-
-            Settings.Current.CurrentAdapterName = currAdapterName;
+            Settings.Current.CurrentAdapterName = localUdpHandler.CurrentAdapter != null ? localUdpHandler.CurrentAdapter.Name : "";
             Settings.Current.ServerIPAddress = textBoxServerAddress.Text;
             Settings.Current.ServerPort = textBoxServerPort.Text;
             Settings.Current.Username = textBoxUsername.Text;
